@@ -163,11 +163,12 @@ namespace LANNOLOR.Services.Provider.OpenXML
 
                     sheetPart.Worksheet = new Worksheet(sheetData);
                     sheetPart.Worksheet.SheetDimension = new SheetDimension();
-                    // A table with rows and columns gets a dimension of exactly its data area. A
-                    // 4-row by 3-column table gives "A1:C4".
+                    // A table with rows and columns gets a dimension of exactly the rows written,
+                    // the header row included. A 4-row by 3-column table gives "A1:C5" with the
+                    // header row and "A1:C4" without it.
                     if (dataTable.Rows.Count > 0 && dataTable.Columns.Count > 0)
                     {
-                        var namedRange = new Range(new Cell(0, 0), new Cell(dataTable.Rows.Count - 1, dataTable.Columns.Count - 1)).ToExcelNamedRange();
+                        var namedRange = new Range(new Cell(0, 0), new Cell(includeFieldNames ? dataTable.Rows.Count : dataTable.Rows.Count - 1, dataTable.Columns.Count - 1)).ToExcelNamedRange();
                         sheetPart.Worksheet.SheetDimension.Reference = new StringValue(namedRange);
                     }
                     else if (dataTable.Rows.Count == 0 && dataTable.Columns.Count > 0)

@@ -126,14 +126,16 @@ public class SaveAsXlsxTests : IDisposable
     }
 
     [Theory]
-    [InlineData(true, "Name", "Bob")]
-    [InlineData(false, "Ann", null)]
-    public void DataSet_header_row_is_written_only_when_asked(bool includeFieldNames, string a1, string a3)
+    [InlineData(true, "Name", "Bob", "A1:C3")]
+    [InlineData(false, "Ann", null, "A1:C2")]
+    public void DataSet_header_row_is_written_only_when_asked_and_the_dimension_covers_every_row(
+        bool includeFieldNames, string a1, string a3, string dimension)
     {
-        var cells = Read(SaveDataSet(includeFieldNames, People()))[0].Cells;
+        var sheet = Read(SaveDataSet(includeFieldNames, People()))[0];
 
-        Assert.Equal(a1, cells["A1"].Value);
-        Assert.Equal(a3, cells.TryGetValue("A3", out var cell) ? cell.Value : null);
+        Assert.Equal(dimension, sheet.Dimension);
+        Assert.Equal(a1, sheet.Cells["A1"].Value);
+        Assert.Equal(a3, sheet.Cells.TryGetValue("A3", out var cell) ? cell.Value : null);
     }
 
     [Fact]
