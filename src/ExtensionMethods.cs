@@ -61,8 +61,8 @@ namespace LANNOLOR.Services.Provider.OpenXML
                     sheetPart.Worksheet = new Worksheet(sheetData);
                     sheetPart.Worksheet.SheetDimension = new SheetDimension();
                     // The dimension covers the whole grid whatever it holds. A 3-row by 2-column
-                    // grid gives "A1:B3".
-                    var namedRange = new Range(new Cell(0, 0), new Cell(arrayToSave.GetLength(0) - 1, arrayToSave.GetLength(1) - 1)).ToExcelNamedRange();
+                    // grid gives "A1:B3", and a grid without rows or columns gives "A1".
+                    var namedRange = arrayToSave.Length == 0 ? "A1" : new Range(new Cell(0, 0), new Cell(arrayToSave.GetLength(0) - 1, arrayToSave.GetLength(1) - 1)).ToExcelNamedRange();
                     sheetPart.Worksheet.SheetDimension.Reference = new StringValue(namedRange);
 
                     Sheets sheets = spreadsheetDocument.WorkbookPart.Workbook.GetFirstChild<Sheets>();
@@ -78,11 +78,11 @@ namespace LANNOLOR.Services.Provider.OpenXML
                     }
 
                     // Append a new worksheet and associate it with the workbook.
-                    Sheet sheet = new Sheet() { Id = relationshipId, SheetId = sheetIDNumber, Name = $"Sheet{sheetIDNumber}" };
-                    // A null or empty name keeps the default "Sheet{n}". Any other name is passed
-                    // through AsValidSheetName first.
+                    Sheet sheet = new Sheet() { Id = relationshipId, SheetId = sheetIDNumber, Name = $"Sheet{sheetIDNumber}".AsValidSheetName(sheets) };
+                    // A null or empty name keeps the default "Sheet{n}". Both it and any other name
+                    // are passed through AsValidSheetName, which also keeps them unique.
                     if (!string.IsNullOrEmpty(sheetNames[sheetId]))
-                        sheet.Name = sheetNames[sheetId].AsValidSheetName();
+                        sheet.Name = sheetNames[sheetId].AsValidSheetName(sheets);
                     sheetId++;
 
                     sheets.Append(sheet);
@@ -174,11 +174,12 @@ namespace LANNOLOR.Services.Provider.OpenXML
                     else if (dataTable.Rows.Count == 0 && dataTable.Columns.Count > 0)
                     {
                         // A table with columns but no rows still gets a two-row dimension, for
-                        // example "A1:C2" for three columns. A table without columns gets no
-                        // reference at all.
+                        // example "A1:C2" for three columns. A table without columns gets "A1".
                         var namedRange = new Range(new Cell(0, 0), new Cell(1, dataTable.Columns.Count - 1)).ToExcelNamedRange();
                         sheetPart.Worksheet.SheetDimension.Reference = new StringValue(namedRange);
                     }
+                    else
+                        sheetPart.Worksheet.SheetDimension.Reference = new StringValue("A1");
 
 
                     Sheets sheets = spreadsheetDocument.WorkbookPart.Workbook.GetFirstChild<Sheets>();
@@ -192,7 +193,7 @@ namespace LANNOLOR.Services.Provider.OpenXML
                     }
 
                     // Append a new worksheet and associate it with the workbook.
-                    Sheet sheet = new Sheet() { Id = relationshipId, SheetId = sheetIDNumber, Name = dataTable.TableName };
+                    Sheet sheet = new Sheet() { Id = relationshipId, SheetId = sheetIDNumber, Name = dataTable.TableName.AsValidSheetName(sheets) };
                     sheets.Append(sheet);
 
                     // Add data
@@ -253,11 +254,11 @@ namespace LANNOLOR.Services.Provider.OpenXML
                                     excelCell.CellValue = new CellValue();
                                 }
                             }
-                            else if (columns[column] == typeof(bool))
+                            else if (columns[column] == typeof(bool) && !dataRow.IsNull(column))
                             {
                                 excelCell.DataType = CellValues.Boolean;
-                                // Only a case-insensitive "False" becomes 0. Any other text,
-                                // including a DBNull's empty string, becomes 1.
+                                // Only a case-insensitive "False" becomes 0. Any other text becomes
+                                // 1. A DBNull is left to the text branch below.
                                 excelCell.CellValue = string.Compare(dataRow[column].ToString(), bool.FalseString,
                                     StringComparison.InvariantCultureIgnoreCase) == 0
                                     ? new CellValue("0")
@@ -267,7 +268,7 @@ namespace LANNOLOR.Services.Provider.OpenXML
                             {
                                 excelCell.DataType = CellValues.String;
                                 // Every other column type, dates included, is written as the
-                                // ToString text of the value.
+                                // ToString text of the value. A DBNull gives an empty text.
                                 excelCell.CellValue = new CellValue(dataRow[column].ToString());
                             }
 
@@ -287,7 +288,7 @@ namespace LANNOLOR.Services.Provider.OpenXML
         /// Convert multi-dimension array into list of single dimension array.
         /// </summary>
         /// <param name="source">The source multi-dimension array to convert.</param>
-        /// <param name="secondDimensionFirst">Whereas the second dimension (column) should be converted before the first one (row).</param>
+        /// <param name="secondDimensionFirst">Whether each array holds one column (second dimension) rather than one row (first dimension).</param>
         /// <returns>List of single-dimension array.</returns>
         internal static IEnumerable<T[]> ConvertToSingleDimension<T>(this T[,] source, bool secondDimensionFirst = true)
         {
@@ -302,6 +303,8 @@ namespace LANNOLOR.Services.Provider.OpenXML
 
                     yield return curRow;
                 }
+
+                yield break;
             }
 
             for (int dim1 = 0; dim1 < source.GetLength(0); dim1++)
@@ -492,8 +495,8 @@ namespace LANNOLOR.Services.Provider.OpenXML
             // built-in number format 14 on top of it.
             stylesPart.Stylesheet.CellFormats.AppendChild(new CellFormat());
             stylesPart.Stylesheet.CellFormats.AppendChild(new CellFormat() { FormatId = 0, FontId = 0, BorderId = 0, FillId = 2, ApplyFill = true });
-            stylesPart.Stylesheet.CellFormats.AppendChild(new CellFormat() { FormatId = 1, NumberFormatId = 14, FontId = 0, BorderId = 0, FillId = 2, ApplyFill = true });
-            indexDateTimeCellFormat = 3u;
+            stylesPart.Stylesheet.CellFormats.AppendChild(new CellFormat() { FormatId = 0, NumberFormatId = 14, FontId = 0, BorderId = 0, FillId = 2, ApplyFill = true });
+            indexDateTimeCellFormat = 2u;
             // The counts written here must match the number of children appended above.
             stylesPart.Stylesheet.CellFormats.Count = 3;
 

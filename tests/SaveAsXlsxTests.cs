@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
+using DocumentFormat.OpenXml.Validation;
 using LANNOLOR.Services.Provider.OpenXML;
 using Xunit;
 
@@ -17,10 +18,11 @@ public class SaveAsXlsxTests : IDisposable
 
     private record SheetRead(string Name, string Dimension, Dictionary<string, (CellValues? Type, string Value)> Cells);
 
-    /// <summary>Reads every sheet of the workbook back, in workbook order.</summary>
+    /// <summary>Checks the workbook against the Open XML schema and reads every sheet back, in workbook order.</summary>
     private static List<SheetRead> Read(string path)
     {
         using var document = SpreadsheetDocument.Open(path, false);
+        Assert.Empty(new OpenXmlValidator().Validate(document).Select(e => e.Description));
         var workbookPart = document.WorkbookPart;
         return workbookPart.Workbook.Sheets.Elements<Sheet>().Select(sheet =>
         {
@@ -62,11 +64,12 @@ public class SaveAsXlsxTests : IDisposable
     public void Grids_are_saved_one_sheet_each_under_the_given_names()
     {
         var sheets = Read(SaveGrids(
-            new List<object[,]> { new object[,] { { "a", "b" }, { "c", "d" }, { "e", "f" } }, new object[,] { { "x" } } },
-            new List<string> { "First", "Second" }));
+            new List<object[,]> { new object[,] { { "a", "b" }, { "c", "d" }, { "e", "f" } }, new object[,] { { "x" } }, new object[0, 0] },
+            new List<string> { "First", "Second", "Empty" }));
 
-        Assert.Equal(new[] { "First", "Second" }, sheets.Select(s => s.Name));
+        Assert.Equal(new[] { "First", "Second", "Empty" }, sheets.Select(s => s.Name));
         Assert.Equal("A1:B3", sheets[0].Dimension);
+        Assert.Equal("A1", sheets[2].Dimension);
         Assert.Equal(new[] { "a", "b", "c", "d", "e", "f" }, sheets[0].Cells.Values.Select(c => c.Value));
         Assert.Equal(new[] { "A1", "B1", "A2", "B2", "A3", "B3" }, sheets[0].Cells.Keys);
         Assert.Equal("x", sheets[1].Cells["A1"].Value);
@@ -109,11 +112,12 @@ public class SaveAsXlsxTests : IDisposable
     }
 
     [Fact]
-    public void DataSet_cells_are_typed_and_DBNull_in_a_number_column_is_empty()
+    public void DataSet_cells_are_typed_and_DBNull_is_empty()
     {
         var table = People();
         table.Columns.Add("Score", typeof(double));
         table.Rows[0]["Score"] = 2.25;
+        table.Rows.Add("Cy", 1, DBNull.Value);
 
         var cells = Read(SaveDataSet(true, table))[0].Cells;
 
@@ -123,6 +127,7 @@ public class SaveAsXlsxTests : IDisposable
         Assert.Equal((CellValues.Number, "2.25"), cells["D2"]);
         Assert.Equal(((CellValues?)null, ""), cells["B3"]);
         Assert.Equal((CellValues.Boolean, "0"), cells["C3"]);
+        Assert.Equal((CellValues.String, ""), cells["C4"]);
     }
 
     [Theory]
@@ -139,14 +144,18 @@ public class SaveAsXlsxTests : IDisposable
     }
 
     [Fact]
-    public void Grid_sheet_names_are_cleaned_or_default_to_SheetN()
+    public void Sheet_names_are_cleaned_kept_unique_or_default_to_SheetN()
     {
         var grid = new object[,] { { 1 } };
         var sheets = Read(SaveGrids(
-            new List<object[,]> { grid, grid, grid, grid },
-            new List<string> { "'Sales: Q1/Q2 [draft] * for \\the year?'", null, "" }));
+            new List<object[,]> { grid, grid, grid, grid, grid },
+            new List<string> { "'Sales: Q1/Q2 [draft] * for \\the year?'", null, "", "sheet5" }));
 
-        Assert.Equal(new[] { "Sales_ Q1_Q2 _draft_ _ for _the", "Sheet2", "Sheet3", "Sheet4" }, sheets.Select(s => s.Name));
+        Assert.Equal(new[] { "Sales_ Q1_Q2 _draft_ _ for _the", "Sheet2", "Sheet3", "sheet5", "Sheet5 (2)" }, sheets.Select(s => s.Name));
+
+        var tables = new[] { new DataTable("Sales: North/South [2026] region totals"), new DataTable("Sales"), new DataTable("sales") };
+        Assert.Equal(new[] { "Sales_ North_South _2026_ regio", "Sales", "sales (2)" },
+            Read(SaveDataSet(true, tables)).Select(s => s.Name));
     }
 
     [Fact]
