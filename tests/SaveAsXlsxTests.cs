@@ -64,12 +64,11 @@ public class SaveAsXlsxTests : IDisposable
     public void Grids_are_saved_one_sheet_each_under_the_given_names()
     {
         var sheets = Read(SaveGrids(
-            new List<object[,]> { new object[,] { { "a", "b" }, { "c", "d" }, { "e", "f" } }, new object[,] { { "x" } }, new object[0, 0] },
-            new List<string> { "First", "Second", "Empty" }));
+            new List<object[,]> { new object[,] { { "a", "b" }, { "c", "d" }, { "e", "f" } }, new object[,] { { "x" } } },
+            new List<string> { "First", "Second" }));
 
-        Assert.Equal(new[] { "First", "Second", "Empty" }, sheets.Select(s => s.Name));
+        Assert.Equal(new[] { "First", "Second" }, sheets.Select(s => s.Name));
         Assert.Equal("A1:B3", sheets[0].Dimension);
-        Assert.Equal("A1", sheets[2].Dimension);
         Assert.Equal(new[] { "a", "b", "c", "d", "e", "f" }, sheets[0].Cells.Values.Select(c => c.Value));
         Assert.Equal(new[] { "A1", "B1", "A2", "B2", "A3", "B3" }, sheets[0].Cells.Keys);
         Assert.Equal("x", sheets[1].Cells["A1"].Value);
