@@ -44,10 +44,10 @@ namespace LANNOLOR.Services.Provider.OpenXML
 
                 spreadsheetDocument.WorkbookPart.Workbook = new Workbook();
                 spreadsheetDocument.WorkbookPart.Workbook.Sheets = new Sheets();
-                int sheetId = 0;
+                int sheetIndex = 0;
 
                 // The name list is padded with nulls up to one entry per grid, so
-                // sheetNames[sheetId] never goes out of range. A shorter list passed in by the
+                // sheetNames[sheetIndex] never goes out of range. A shorter list passed in by the
                 // caller is extended in place.
                 if (sheetNames == null) sheetNames = new List<string>(new string[data.Count]);
                 else if (sheetNames.Count < data.Count)
@@ -81,9 +81,9 @@ namespace LANNOLOR.Services.Provider.OpenXML
                     Sheet sheet = new Sheet() { Id = relationshipId, SheetId = sheetIDNumber, Name = $"Sheet{sheetIDNumber}".AsValidSheetName(sheets) };
                     // A null or empty name keeps the default "Sheet{n}". Both it and any other name
                     // are passed through AsValidSheetName, which also keeps them unique.
-                    if (!string.IsNullOrEmpty(sheetNames[sheetId]))
-                        sheet.Name = sheetNames[sheetId].AsValidSheetName(sheets);
-                    sheetId++;
+                    if (!string.IsNullOrEmpty(sheetNames[sheetIndex]))
+                        sheet.Name = sheetNames[sheetIndex].AsValidSheetName(sheets);
+                    sheetIndex++;
 
                     sheets.Append(sheet);
 
