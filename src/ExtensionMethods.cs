@@ -297,11 +297,11 @@ namespace LANNOLOR.Services.Provider.OpenXML
                 for (int dim2 = 0; dim2 < source.GetLength(1); dim2++)
                 {
                     // Each array built here holds one column, with one entry per row.
-                    var curRow = new T[source.GetLength(0)];
+                    var curColumn = new T[source.GetLength(0)];
                     for (int dim1 = 0; dim1 < source.GetLength(0); dim1++)
-                        curRow[dim1] = source[dim1, dim2];
+                        curColumn[dim1] = source[dim1, dim2];
 
-                    yield return curRow;
+                    yield return curColumn;
                 }
 
                 yield break;
